@@ -55,6 +55,7 @@ static class Program
             case "loadout": Loadout(w[1], uint.Parse(w[2])); break;
             case "run":
                 Run.Begin(); monsters.Clear(); Wait(Frame);
+                foreach (var peer in seen.Keys.Append(NetworkPeer.Current).ToList()) seen[peer] = (AkSoundEngine.Posted.Count, 0);
                 Console.WriteLine("Kai'Sa spawned at " + Me.transform.position);
                 break;
             case "monster":

@@ -117,6 +117,7 @@ namespace KaisaRoR2
             body.AddComponent<KaisaVoiceController>();
             body.AddComponent<KaisaEvolutionScreen>();
             body.AddComponent<KaisaHungerGlow>();
+            body.AddComponent<KaisaAfterimages>();
             InstallModel(body);
             SkillLocator skills = body.GetComponent<SkillLocator>();
             SetSkill(skills.primary, typeof(KaisaPrimary), "KAISA_PRIMARY", 0, true, "Primary");
