@@ -34,7 +34,7 @@ static class Program
             Console.WriteLine("> " + line.Trim());
             try { Execute(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
             catch (FormatException) { Console.WriteLine("error: bad number in: " + line.Trim()); }
-            catch (Exception e) when (e is IndexOutOfRangeException or ArgumentException or InvalidOperationException) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
         }
         return 0;
     }
@@ -144,8 +144,7 @@ static class Program
         seen.TryGetValue(NetworkPeer.Current, out var last);
         foreach (var d in DamageNumberManager.Shown.Skip(last.numbers))
             Console.WriteLine($"  damage {N(d.amount)}{(d.crit ? " crit" : "")} to {Victim(d.victim)} colour {d.color}");
-        var mine = AkSoundEngine.Posted.Skip(last.sounds).ToList();
-        foreach (var s in mine) Console.WriteLine($"  sound {s.eventName} on {s.emitter}{(AkSoundEngine.Stopped.Contains(s.id) ? " (stopped)" : "")}");
+        foreach (var s in AkSoundEngine.Posted.Skip(last.sounds).Where(s => s.peer == NetworkPeer.Current)) Console.WriteLine($"  sound {s.eventName} on {s.emitter}{(AkSoundEngine.Stopped.Contains(s.id) ? " (stopped)" : "")}");
         seen[NetworkPeer.Current] = (AkSoundEngine.Posted.Count, DamageNumberManager.Shown.Count);
         foreach (var g in GUI.Drawn) Console.WriteLine($"  gui {(g.texture == "" ? "texture" : g.texture)} at {N(g.rect.x)},{N(g.rect.y)} size {N(g.rect.width)}x{N(g.rect.height)} colour {g.color}");
     }

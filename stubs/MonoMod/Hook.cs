@@ -56,7 +56,8 @@ namespace MonoMod.RuntimeDetour
             var call = new List<object> { orig };
             if (!original.IsStatic) call.Add(instance);
             call.AddRange(args);
-            result = hook.to.Invoke(null, call.ToArray());
+            try { result = hook.to.Invoke(null, call.ToArray()); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             return true;
         }
 
@@ -74,7 +75,7 @@ namespace MonoMod.RuntimeDetour
         {
             bypass.Add(original);
             try { return original.IsStatic ? original.Invoke(null, all) : original.Invoke(all[0], all.Skip(1).ToArray()); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
             finally { bypass.Remove(original); }
         }
     }

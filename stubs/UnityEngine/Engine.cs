@@ -15,7 +15,9 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
         static float fixedAccumulator;
 
-        public static void Step(float seconds)
+        public static void Step(float seconds) => NetworkPeer.As(NetworkPeer.Host, () => Frame(seconds));
+
+        static void Frame(float seconds)
         {
             Time.unscaledDeltaTime = seconds;
             Time.deltaTime = seconds * Time.timeScale;
@@ -31,8 +33,7 @@ namespace UnityEngine
             }
             Phase("Update");
             Phase("LateUpdate");
-            GUI.drawn[NetworkPeer.Current].Clear();
-            if (NetworkPeer.Remote != null) GUI.drawn[NetworkPeer.Remote].Clear();
+            foreach (var drawn in GUI.drawn.Values) drawn.Clear();
             Event.current = new Event { type = EventType.Repaint };
             Phase("OnGUI");
             foreach (var item in pending.Where(p => p.at <= Time.time).ToList()) { pending.Remove(item); if (item.target) DestroyNow(item.target); }

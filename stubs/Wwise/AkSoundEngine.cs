@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Networking;
 
 public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_BankAlreadyLoaded = 14, AK_InvalidParameter = 31 }
 
@@ -10,8 +11,8 @@ public static class AkSoundEngine
 {
     static bool initialized;
     static uint nextId;
-    /// <summary>Every event posted, in order, with its emitter's name; Stopped is set by StopPlayingID.</summary>
-    public static readonly List<(uint id, string eventName, string emitter)> Posted = new();
+    /// <summary>Every event posted, in order, with its emitter's name and the side that played it; Stopped is set by StopPlayingID.</summary>
+    public static readonly List<(uint id, string eventName, string emitter, NetworkPeer peer)> Posted = new();
     public static readonly HashSet<uint> Stopped = new(), LoadedBanks = new();
 
     public static void Init() => initialized = true;
@@ -28,7 +29,7 @@ public static class AkSoundEngine
     public static uint PostEvent(string eventName, GameObject emitter)
     {
         if (!initialized || !emitter || string.IsNullOrEmpty(eventName)) return 0;
-        Posted.Add((++nextId, eventName, emitter.name));
+        Posted.Add((++nextId, eventName, emitter.name, NetworkPeer.Current));
         return nextId;
     }
     public static void StopPlayingID(uint playingId, int fadeMilliseconds) => Stopped.Add(playingId);
