@@ -421,11 +421,18 @@ namespace RoR2.Networking
             return user;
         }
 
+        /// <summary>A remote client leaves: its client stops and its player goes.</summary>
         public static void StopClient(NetworkPeer peer)
         {
             NetworkServer.connections.Remove(peer.connection);
             NetworkPeer.As(peer, () => onStopClientGlobal?.Invoke());
-            peer.client = null;
+            foreach (var user in NetworkUser.readOnlyInstancesList.Where(u => u.localUser.peer == peer).ToList())
+            {
+                LocalUserManager.users.Remove(user.localUser);
+                if (user.master) Object.DestroyImmediate(user.master.GetBody().gameObject);
+                Object.DestroyImmediate(user.gameObject);
+            }
+            if (NetworkPeer.Remote == peer) NetworkPeer.Remote = null;
         }
     }
 }
