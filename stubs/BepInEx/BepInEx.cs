@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata;
         public string Location;
-        public BaseUnityPlugin Instance;
     }
 
     public static class Paths
@@ -47,7 +46,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             Info = Bootstrap.Chainloader.loading;
-            Info.Instance = this;
             Logger = new ManualLogSource(Info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"));
         }
@@ -108,7 +106,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string name) { SourceName = name; }
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,8}] {data}");
         public void LogInfo(object data) => Log("Info", data);
-        public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
     }
 }
@@ -153,7 +150,7 @@ namespace BepInEx.Configuration
             if (read.TryGetValue((section, key), out var text))
             {
                 try { entry.Value = Parse<T>(text); }
-                catch (FormatException) { }
+                catch (Exception e) when (e is FormatException or ArgumentException or InvalidCastException) { }
             }
             entries.Add(entry);
             Save();

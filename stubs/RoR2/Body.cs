@@ -285,7 +285,6 @@ namespace RoR2
         public Vector3 position;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
     }
 
     public class DamageReport
@@ -328,9 +327,9 @@ namespace RoR2
 
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle, DistanceAndAngle }
+        public enum SortMode { None, Distance, Angle }
         public Vector3 searchOrigin, searchDirection;
-        public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
+        public float maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
         public bool filterByLoS = true;
         public SortMode sortMode = SortMode.Distance;
         public TeamMask teamMaskFilter = new() { a = byte.MaxValue };
@@ -342,12 +341,11 @@ namespace RoR2
             candidates = CharacterBody.readOnlyInstancesList
                 .Where(b => b && b.isActiveAndEnabled && b.mainHurtBox && b.mainHurtBox.isActiveAndEnabled && b.healthComponent.alive && b.teamComponent && teamMaskFilter.HasTeam(b.teamComponent.teamIndex))
                 .Select(b => { var to = b.mainHurtBox.transform.position - searchOrigin; return (b.mainHurtBox, to.magnitude, Vector3.Angle(searchDirection, to)); })
-                .Where(c => c.Item2 >= minDistanceFilter && c.Item2 <= maxDistanceFilter && c.Item3 <= maxAngleFilter)
+                .Where(c => c.Item2 <= maxDistanceFilter && c.Item3 <= maxAngleFilter)
                 .Where(c => !filterByLoS || !Physics.Linecast(searchOrigin, c.mainHurtBox.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 .ToList();
             if (sortMode == SortMode.Distance) candidates = candidates.OrderBy(c => c.distance).ToList();
             else if (sortMode == SortMode.Angle) candidates = candidates.OrderBy(c => c.angle).ToList();
-            else if (sortMode == SortMode.DistanceAndAngle) candidates = candidates.OrderBy(c => c.distance * c.angle).ToList();
         }
         public void FilterOutGameObject(GameObject go) => candidates.RemoveAll(c => c.box.healthComponent && c.box.healthComponent.gameObject == go);
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.box);

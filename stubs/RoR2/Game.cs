@@ -207,11 +207,9 @@ namespace RoR2
 
     public static class Language
     {
-        public static string currentLanguageName = "en";
         static readonly Dictionary<string, Dictionary<string, string>> strings = new();
         public static void Add(string language, string token, string text) =>
             (strings.TryGetValue(language, out var table) ? table : strings[language] = new())[token] = text;
-        public static string GetString(string token) => GetString(token, currentLanguageName);
         /// <summary>The language's text, else the default text, else the token itself.</summary>
         public static string GetString(string token, string language) =>
             strings.TryGetValue(language, out var table) && table.TryGetValue(token, out var text) ? text

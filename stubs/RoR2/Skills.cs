@@ -22,7 +22,7 @@ namespace RoR2
 
     public class SkillLocator : MonoBehaviour
     {
-        [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
+        [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
         [SerializeField] GenericSkill[] allSkills = new GenericSkill[0];
@@ -41,7 +41,6 @@ namespace RoR2
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get; private set; }
         public int maxStock => skillDef ? skillDef.baseMaxStock : 1;
-        public float cooldownRemaining => skillDef && stock < maxStock ? skillDef.baseRechargeInterval - recharge : 0f;
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
 
         void Awake() { if (_skillFamily && _skillFamily.variants.Length > 0) SetBaseSkill(_skillFamily.variants[0].skillDef); }
@@ -131,7 +130,6 @@ namespace RoR2
             if (next != null) SetState(next);
             own?.FixedUpdate();
         }
-        void Update() => state?.Update();
     }
 }
 
@@ -178,7 +176,7 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
         public GameObject gameObject => outer.gameObject;
         public Transform transform => outer.transform;
         public bool isAuthority => !outer.networkIdentity || outer.networkIdentity.hasAuthority;
@@ -191,7 +189,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -202,11 +199,11 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        public float attackSpeedStat = 1f, damageStat, moveSpeedStat;
+        public float attackSpeedStat = 1f;
         public override void OnEnter()
         {
             var body = characterBody;
-            if (body) { attackSpeedStat = body.attackSpeed; damageStat = body.damage; moveSpeedStat = body.moveSpeed; }
+            if (body) attackSpeedStat = body.attackSpeed;
         }
     }
 

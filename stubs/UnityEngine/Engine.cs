@@ -139,8 +139,6 @@ namespace UnityEngine
     {
         public static float time, deltaTime, unscaledDeltaTime, timeScale = 1f, fixedDeltaTime = 1f / 60f;
         public static int frameCount;
-        public static float fixedTime => time;
-        public static float unscaledTime => time;
     }
 
     public enum KeyCode
@@ -169,8 +167,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }

@@ -38,7 +38,6 @@ namespace UnityEngine.Networking
         public NetworkInstanceId netId;
         internal NetworkPeer owner;
         public bool hasAuthority => (owner ?? NetworkPeer.Host) == NetworkPeer.Current;
-        public NetworkConnection clientAuthorityOwner => owner?.connection;
         public static NetworkPeer OwnerOf(GameObject go)
         {
             var identity = go.GetComponentInParent<NetworkIdentity>();
@@ -69,10 +68,8 @@ namespace UnityEngine.Networking
         public NetworkWriter() { writer = new BinaryWriter(stream); }
         public void Write(byte v) => writer.Write(v);
         public void Write(bool v) => writer.Write(v);
-        public void Write(int v) => writer.Write(v);
         public void Write(uint v) => writer.Write(v);
         public void Write(float v) => writer.Write(v);
-        public void Write(string v) => writer.Write(v);
         public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
         public void Write(NetworkInstanceId v) => writer.Write(v.Value);
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
@@ -84,10 +81,8 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] data) { reader = new BinaryReader(new MemoryStream(data)); }
         public byte ReadByte() => reader.ReadByte();
         public bool ReadBoolean() => reader.ReadBoolean();
-        public int ReadInt32() => reader.ReadInt32();
         public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
-        public string ReadString() => reader.ReadString();
         public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new(reader.ReadUInt32());
     }

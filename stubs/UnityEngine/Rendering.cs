@@ -126,7 +126,7 @@ namespace UnityEngine
     public class Renderer : Behaviour
     {
         [SerializeField] Material[] materials = new Material[0];
-        [SerializeField] internal MaterialPropertyBlock block;
+        MaterialPropertyBlock block;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
@@ -166,13 +166,12 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         [SerializeField] Vector3[] points = new Vector3[0];
-        public float startWidth, endWidth, widthMultiplier = 1f;
+        public float startWidth, endWidth;
         public Color startColor = Color.white, endColor = Color.white;
         public bool useWorldSpace = true;
         public int numCapVertices, numCornerVertices;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { for (var i = 0; i < Math.Min(positions.Length, points.Length); i++) points[i] = positions[i]; }
     }
 
@@ -195,7 +194,7 @@ namespace UnityEngine
 
     public class AnimationClip : Object { public float length = 1f; }
 
-    public class AnimationState : TrackedReference
+    public class AnimationState
     {
         public string name;
         public AnimationClip clip;
@@ -205,8 +204,6 @@ namespace UnityEngine
         public WrapMode wrapMode;
         public float length => clip.length;
     }
-
-    public class TrackedReference { }
 
     public class Animation : Behaviour, IEnumerable
     {
@@ -231,7 +228,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = .3f;
+        public float fieldOfView = 60f;
         public float aspect => (float)Screen.width / Screen.height;
         public Vector3 WorldToViewportPoint(Vector3 position)
         {

@@ -114,7 +114,7 @@ namespace UnityEngine.UI
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public class Graphic : Behaviour { public Color color = Color.white; }
-    public class Image : Graphic { public Sprite sprite; }
+    public class Image : Graphic { }
     public class RectMask2D : Behaviour { }
     public class ContentSizeFitter : Behaviour { }
 
