@@ -74,7 +74,10 @@ static class Program
                 Press(bank, slot, true); Wait(Frame); Press(bank, slot, false);
                 Console.WriteLine($"pressed {w[1]}: {Me.skillLocator.GetSkill(slot).skillDef.skillNameToken} stock {Me.skillLocator.GetSkill(slot).stock}");
                 break;
-            case "key": Input.Press(Enum.Parse<KeyCode>(w[1], true)); Wait(Frame); Console.WriteLine("pressed " + w[1]); break;
+            case "key":
+                foreach (var key in w.Skip(1)) Input.Press(Enum.Parse<KeyCode>(key, true));
+                Wait(Frame); Console.WriteLine("pressed " + string.Join(" + ", w.Skip(1)));
+                break;
             case "wait": Wait(F(w[1])); Console.WriteLine($"time {N(Time.time)}"); break;
             case "status": Status(); break;
             case "scene": Scene(w.Length > 1 ? w[1] : ""); break;

@@ -153,16 +153,14 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly Dictionary<NetworkPeer, HashSet<KeyCode>> down = new(), held = new();
-        static HashSet<KeyCode> Keys(Dictionary<NetworkPeer, HashSet<KeyCode>> keys) =>
-            keys.TryGetValue(NetworkPeer.Current, out var set) ? set : keys[NetworkPeer.Current] = new();
+        static readonly Dictionary<NetworkPeer, HashSet<KeyCode>> down = new();
+        static HashSet<KeyCode> Keys => down.TryGetValue(NetworkPeer.Current, out var set) ? set : down[NetworkPeer.Current] = new();
 
-        /// <summary>The host presses a key for the next frame; hold keeps it down until released.</summary>
-        public static void Press(KeyCode key, bool hold = false) { Keys(down).Add(key); if (hold) Keys(held).Add(key); }
-        public static void Release(KeyCode key) => Keys(held).Remove(key);
+        /// <summary>The side this process plays presses a key for the next frame; keys pressed together are held together.</summary>
+        public static void Press(KeyCode key) => Keys.Add(key);
         internal static void EndFrame() { foreach (var set in down.Values) set.Clear(); }
-        public static bool GetKeyDown(KeyCode key) => Keys(down).Contains(key);
-        public static bool GetKey(KeyCode key) => Keys(down).Contains(key) || Keys(held).Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Keys.Contains(key);
+        public static bool GetKey(KeyCode key) => Keys.Contains(key);
     }
 
     public static class Debug
