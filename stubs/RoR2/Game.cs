@@ -180,11 +180,11 @@ namespace RoR2
                 ContentManager.skillDefs.Add(def); ContentManager.skillFamilies.Add(family);
                 var generic = body.AddComponent<GenericSkill>();
                 generic.skillName = slot;
-                typeof(GenericSkill).GetField("_skillFamily", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(generic, family);
+                generic._skillFamily = family;
                 return generic;
             }).ToArray();
             (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);
-            typeof(SkillLocator).GetField("allSkills", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(skills, slots);
+            skills.allSkills = slots;
             var model = new GameObject("mdl" + name);
             model.transform.SetParent(body.transform, false);
             model.AddComponent<CharacterModel>();

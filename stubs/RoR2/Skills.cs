@@ -25,7 +25,7 @@ namespace RoR2
         [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        [SerializeField] GenericSkill[] allSkills = new GenericSkill[0];
+        [SerializeField] internal GenericSkill[] allSkills = new GenericSkill[0];
         public int skillSlotCount => allSkills.Length;
         public GenericSkill GetSkill(int index) => allSkills[index];
         void Awake() { if (allSkills.Length == 0) allSkills = GetComponents<GenericSkill>(); }
@@ -33,7 +33,7 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        [SerializeField] SkillFamily _skillFamily;
+        [SerializeField] internal SkillFamily _skillFamily;
         public string skillName, loadoutTitleToken;
         public bool hideInCharacterSelect, hideInLoadoutSelect;
         public int stock;

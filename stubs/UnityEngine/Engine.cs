@@ -60,7 +60,9 @@ namespace UnityEngine
             finally { NetworkPeer.Current = previous; }
         }
 
-        static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new();
+        static int Order(MonoBehaviour b) =>
+            orders.TryGetValue(b.GetType(), out var order) ? order : orders[b.GetType()] = b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         internal static void Call(MonoBehaviour b, string name)
         {
