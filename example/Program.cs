@@ -160,7 +160,7 @@ static class Program
 
     static void Scene(string filter)
     {
-        foreach (var go in GameObjectsInScene().Where(g => g.activeInHierarchy && g.name.Contains(filter)))
+        foreach (var go in GameObject.All.Where(g => g.activeInHierarchy && g.name.Contains(filter)))
         {
             var parts = new List<string> { go.name, go.transform.position.ToString() };
             foreach (var r in go.GetComponents<Renderer>())
@@ -168,12 +168,6 @@ static class Program
             foreach (var a in go.GetComponents<Animation>()) parts.Add("clip " + (a.sampledClip ?? "none"));
             Console.WriteLine("  " + string.Join(" ", parts));
         }
-    }
-
-    static IEnumerable<GameObject> GameObjectsInScene()
-    {
-        IEnumerable<GameObject> Walk(Transform t) => new[] { t.gameObject }.Concat(t.Cast<Transform>().SelectMany(Walk));
-        return GameObject.Roots.SelectMany(g => Walk(g.transform));
     }
 
     static void Panel(int click)

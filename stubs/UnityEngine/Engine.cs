@@ -10,6 +10,7 @@ namespace UnityEngine
     /// <summary>The host's handle on the frame loop: Step runs one frame.</summary>
     public static class Engine
     {
+        /// <summary>The awake behaviours, in [DefaultExecutionOrder] order, then the order they woke in.</summary>
         static readonly List<MonoBehaviour> behaviours = new();
         static readonly List<(Object target, float at)> pending = new();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
@@ -50,7 +51,7 @@ namespace UnityEngine
         static void Phase(string name)
         {
             foreach (var b in behaviours.ToList()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Call(b, "Start"); }
-            var list = behaviours.Where(b => b.isActiveAndEnabled).OrderBy(Order).ToList();
+            var list = behaviours.Where(b => b.isActiveAndEnabled).ToList();
             foreach (var b in list) if (b.isActiveAndEnabled) Call(b, name);
             var remote = NetworkPeer.Remote;
             if (remote == null) return;
@@ -82,7 +83,9 @@ namespace UnityEngine
         {
             if (c is not MonoBehaviour m || m.awoken || m.destroyed) return;
             m.awoken = true;
-            behaviours.Add(m);
+            var order = Order(m);
+            var at = behaviours.FindLastIndex(b => Order(b) <= order);
+            behaviours.Insert(at + 1, m);
             Call(m, "Awake");
             if (m.enabled && m.gameObject.activeInHierarchy && !m.destroyed) Call(m, "OnEnable");
         }

@@ -154,8 +154,8 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
-        /// <summary>The scene's root objects, for the host to walk.</summary>
-        public static IEnumerable<GameObject> Roots => all.Where(g => g.transform.parent is null).ToList();
+        /// <summary>Every object not destroyed, in the order they were made, for the host to look through.</summary>
+        public static IEnumerable<GameObject> All => all.ToList();
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 

@@ -64,12 +64,6 @@ namespace KaisaRoR2.Tests
 
         public static List<string> Sounds(int from) => AkSoundEngine.Posted.Skip(from).Select(p => p.eventName).ToList();
 
-        public static GameObject Find(string name) => All().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-
-        static IEnumerable<GameObject> All()
-        {
-            IEnumerable<GameObject> Walk(Transform t) => new[] { t.gameObject }.Concat(t.Cast<Transform>().SelectMany(Walk));
-            return GameObject.Roots.SelectMany(g => Walk(g.transform));
-        }
+        public static GameObject Find(string name) => GameObject.All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 }
