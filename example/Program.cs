@@ -65,7 +65,7 @@ static class Program
                 Console.WriteLine($"monster {monsters.Count} at {monster.transform.position} health {N(monster.healthComponent.health)}{(elite ? " elite" : "")}{(boss ? " boss" : "")}");
                 break;
             case "wall": Console.WriteLine("wall at " + Running.AddWall(V(w, 1), V(w, 4)).transform.position); break;
-            case "aim": Me.inputBank.aimDirection = V(w, 1); Console.WriteLine("aim " + Me.inputBank.aimDirection); break;
+            case "aim": Me.inputBank.aimDirection = V(w, 1); Wait(Frame); Console.WriteLine("aim " + Me.inputBank.aimDirection); break;
             case "move": Me.inputBank.moveVector = V(w, 1).normalized; Console.WriteLine("move " + Me.inputBank.moveVector); break;
             case "skill":
                 var slot = Array.IndexOf(new[] { "primary", "secondary", "utility", "special" }, w[1]);
@@ -81,7 +81,7 @@ static class Program
             case "wait": Wait(F(w[1])); Console.WriteLine($"time {N(Time.time)}"); break;
             case "status": Status(); break;
             case "scene": Scene(w.Length > 1 ? w[1] : ""); break;
-            case "panel": Panel(w.Length > 1 ? int.Parse(w[1]) : -1); break;
+            case "panel": Panel(w.Length > 1 && w[1] != "wheel" ? int.Parse(w[1]) : -1, w.Length > 2 && w[1] == "wheel" ? F(w[2]) : null); break;
             case "text": Console.WriteLine(Language.GetString(w[1], w.Length > 2 ? w[2] : "en")); break;
             case "join":
                 NetworkManagerSystem.Join(); Wait(Frame);
@@ -170,7 +170,7 @@ static class Program
         }
     }
 
-    static void Panel(int click)
+    static void Panel(int click, float? wheel)
     {
         var panel = LoadoutPanelController.Open(BodyCatalog.FindBodyIndex("KaisaBody"), User.loadout);
         Wait(3 * Frame);
@@ -182,6 +182,12 @@ static class Program
             buttons[click].OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
             Wait(5 * Frame);
             Console.WriteLine($"clicked skin button {click}: loadout skin {User.loadout.skinIndex}");
+        }
+        if (wheel is float delta)
+        {
+            scroll.OnScroll(new UnityEngine.EventSystems.PointerEventData { scrollDelta = new Vector2(0f, delta) });
+            Wait(5 * Frame);
+            Console.WriteLine($"wheel {N(delta)} over the skin row");
         }
         var inside = buttons.Select((b, i) => (b, i)).Where(p =>
         {

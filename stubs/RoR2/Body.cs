@@ -248,6 +248,7 @@ namespace RoR2
         void FixedUpdate()
         {
             if (NetworkServer.active && alive && body.regen > 0f) health = Math.Min(fullHealth, health + body.regen * Time.fixedDeltaTime);
+            if (NetworkServer.active && barrier > 0f) barrier = Math.Max(0f, barrier - fullHealth / 30f * Time.fixedDeltaTime);
         }
 
         /// <summary>Barrier takes damage first; a killing blow raises onCharacterDeathGlobal.</summary>
@@ -263,7 +264,9 @@ namespace RoR2
             body.OnTakeDamage();
             var attacker = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null;
             if (attacker) attacker.OnDealDamage();
-            if (!alive) GlobalEventManager.RaiseDeath(new DamageReport(info, this, amount));
+            if (alive) return;
+            foreach (var box in GetComponentsInChildren<HurtBox>()) box.gameObject.SetActive(false);
+            GlobalEventManager.RaiseDeath(new DamageReport(info, this, amount));
         }
 
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)

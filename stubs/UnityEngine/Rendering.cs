@@ -126,7 +126,7 @@ namespace UnityEngine
     public class Renderer : Behaviour
     {
         [SerializeField] Material[] materials = new Material[0];
-        MaterialPropertyBlock block;
+        Dictionary<string, Color> block;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
@@ -136,9 +136,9 @@ namespace UnityEngine
             get { if (materials.Length > 0 && materials[0] && !materials[0].name.EndsWith(" (Instance)")) materials[0] = new Material(materials[0]) { name = materials[0].name + " (Instance)" }; return sharedMaterial; }
             set => sharedMaterial = value;
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = new(properties.colors);
         /// <summary>The colour the renderer shows: its property block's _Color, else its material's.</summary>
-        public Color shownColor => block != null && block.colors.TryGetValue("_Color", out var c) ? c : sharedMaterial ? sharedMaterial.color : Color.white;
+        public Color shownColor => block != null && block.TryGetValue("_Color", out var c) ? c : sharedMaterial ? sharedMaterial.color : Color.white;
         public virtual Bounds bounds
         {
             get

@@ -30,6 +30,7 @@ namespace KaisaRoR2.Tests
             Assert.Equal(4, monster.GetBuffCount(KaisaPlugin.Plasma));
             Assert.NotNull(World.Find("KaisaAutoAttackTarget"));
             Assert.NotNull(World.Find("KaisaFivePetalMark"));
+            Assert.Equal(new[] { true, true, true, true, false }, Enumerable.Range(1, 5).Select(i => World.Find("Petal" + i).GetComponent<Renderer>().shownColor.r > .7f));
             World.Press(kaisa, 0); World.Wait(.7f);
             var damage = World.Damage(monster);
             Assert.Equal(6, damage.Count);
@@ -70,6 +71,9 @@ namespace KaisaRoR2.Tests
         public void IcathianRainSpreadsSixMissilesAndNeedsATarget()
         {
             var kaisa = World.Start();
+            var corpse = World.Monster(0, 0, 10, 10);
+            World.Press(kaisa, 0); World.Wait(1);
+            Assert.False(corpse.healthComponent.alive);
             var a = World.Monster(0, 0, 10, 500); var b = World.Monster(3, 0, 10, 500);
             World.Press(kaisa, 1); World.Wait(2);
             foreach (var m in new[] { a, b })
@@ -130,7 +134,12 @@ namespace KaisaRoR2.Tests
             kaisa.inputBank.moveVector = Vector3.right;
             World.Press(kaisa, 3); World.Wait(.5f);
             Assert.InRange(kaisa.transform.position.x, 28f, 31f);
-            Assert.Equal(38.5f, kaisa.healthComponent.barrier, 3);
+            var barrier = kaisa.healthComponent.barrier;
+            Assert.InRange(barrier, 37f, 38.5f);
+            World.Wait(1);
+            Assert.Equal(barrier - 110f / 30f, kaisa.healthComponent.barrier, 2);
+            World.Wait(15);
+            Assert.Equal(0f, kaisa.healthComponent.barrier);
             var up = World.Start();
             up.inputBank.aimDirection = Vector3.up;
             World.Press(up, 3); World.Wait(.5f);

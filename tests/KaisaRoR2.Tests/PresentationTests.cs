@@ -49,6 +49,8 @@ namespace KaisaRoR2.Tests
             view.Buttons[0].GetComponent<MPButton>().OnPointerClick(new PointerEventData());
             World.Wait(5 * World.Frame);
             Assert.True(Inside(0) && !Inside(15));
+            view.Scroll.OnScroll(new PointerEventData { scrollDelta = new Vector2(0, 1) });
+            Assert.True(view.Scroll.horizontalNormalizedPosition > 0f);
             var commando = LoadoutPanelController.Open(BodyCatalog.FindBodyIndex("CommandoBody"), new Loadout());
             Assert.Null(commando.GetComponentInChildren<KaisaSkinScrollView>());
         }
