@@ -173,28 +173,31 @@ static class Program
     static void Panel(int click, float? wheel)
     {
         var panel = LoadoutPanelController.Open(BodyCatalog.FindBodyIndex("KaisaBody"), User.loadout);
-        Wait(3 * Frame);
-        var scroll = panel.GetComponentInChildren<ScrollRect>();
-        if (!scroll) { Console.WriteLine("the skin row does not scroll"); UnityEngine.Object.DestroyImmediate(panel.transform.root.gameObject); return; }
-        var buttons = scroll.content.Cast<Transform>().Select(t => t.GetComponent<MPButton>()).Where(b => b).ToList();
-        if (click >= 0)
+        try
         {
-            buttons[click].OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
-            Wait(5 * Frame);
-            Console.WriteLine($"clicked skin button {click}: loadout skin {User.loadout.skinIndex}");
+            Wait(3 * Frame);
+            var scroll = panel.GetComponentInChildren<ScrollRect>();
+            if (!scroll) { Console.WriteLine("the skin row does not scroll"); return; }
+            var buttons = scroll.content.Cast<Transform>().Select(t => t.GetComponent<MPButton>()).Where(b => b).ToList();
+            if (click >= 0)
+            {
+                buttons[click].OnPointerClick(new UnityEngine.EventSystems.PointerEventData());
+                Wait(5 * Frame);
+                Console.WriteLine($"clicked skin button {click}: loadout skin {User.loadout.skinIndex}");
+            }
+            if (wheel is float delta)
+            {
+                scroll.OnScroll(new UnityEngine.EventSystems.PointerEventData { scrollDelta = new Vector2(0f, delta) });
+                Wait(5 * Frame);
+                Console.WriteLine($"wheel {N(delta)} over the skin row");
+            }
+            var inside = buttons.Select((b, i) => (b, i)).Where(p =>
+            {
+                var bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(scroll.viewport, p.b.transform);
+                return bounds.min.x >= scroll.viewport.rect.xMin - .5f && bounds.max.x <= scroll.viewport.rect.xMax + .5f;
+            }).Select(p => p.i).ToList();
+            Console.WriteLine($"skin row: {buttons.Count} buttons, viewport {N(scroll.viewport.rect.width)} wide, scroll position {N(scroll.horizontalNormalizedPosition)}, buttons inside the viewport: {string.Join(" ", inside)}");
         }
-        if (wheel is float delta)
-        {
-            scroll.OnScroll(new UnityEngine.EventSystems.PointerEventData { scrollDelta = new Vector2(0f, delta) });
-            Wait(5 * Frame);
-            Console.WriteLine($"wheel {N(delta)} over the skin row");
-        }
-        var inside = buttons.Select((b, i) => (b, i)).Where(p =>
-        {
-            var bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(scroll.viewport, p.b.transform);
-            return bounds.min.x >= scroll.viewport.rect.xMin - .5f && bounds.max.x <= scroll.viewport.rect.xMax + .5f;
-        }).Select(p => p.i).ToList();
-        Console.WriteLine($"skin row: {buttons.Count} buttons, viewport {N(scroll.viewport.rect.width)} wide, scroll position {N(scroll.horizontalNormalizedPosition)}, buttons inside the viewport: {string.Join(" ", inside)}");
-        UnityEngine.Object.DestroyImmediate(panel.transform.root.gameObject);
+        finally { UnityEngine.Object.DestroyImmediate(panel.transform.root.gameObject); }
     }
 }

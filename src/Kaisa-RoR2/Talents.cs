@@ -71,8 +71,8 @@ namespace KaisaRoR2
             float step=Speed*Time.fixedDeltaTime;
             foreach(var hit in UnityEngine.Physics.SphereCastAll(transform.position,Speed>50f?.4f:.2f,Direction,step,LayerIndex.world.mask|LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide).OrderBy(h=>h.distance))
             {
-                HurtBox box=hit.collider.GetComponent<HurtBox>();
-                if(box){if(!Owner.IsEnemy(box)||this.hit.Contains(box.healthComponent))continue;this.hit.Add(box.healthComponent);int stacks=Stacks;if(Shared!=null&&!Shared.Add(box.healthComponent))stacks=0;Owner.Damage(box.healthComponent,Coefficient,stacks,hit.point,Speed>50f?1f:.2f);Vfx.Burst(hit.point,.4f);KaisaNetwork.Impact(hit.point,.4f,false,Owner.Body);if(Speed>50f)KaisaAudio.QHit(hit.point,gameObject,Owner.Body);if(!Pierce){Destroy(gameObject);return;}}
+                HurtBox box=hit.collider.GetComponent<HurtBox>();Vector3 point=hit.distance>0f?hit.point:transform.position;
+                if(box){if(!Owner.IsEnemy(box)||this.hit.Contains(box.healthComponent))continue;this.hit.Add(box.healthComponent);int stacks=Stacks;if(Shared!=null&&!Shared.Add(box.healthComponent))stacks=0;Owner.Damage(box.healthComponent,Coefficient,stacks,point,Speed>50f?1f:.2f);Vfx.Burst(point,.4f);KaisaNetwork.Impact(point,.4f,false,Owner.Body);if(Speed>50f)KaisaAudio.QHit(point,gameObject,Owner.Body);if(!Pierce){Destroy(gameObject);return;}}
                 else if(hit.collider.gameObject.layer==LayerIndex.world.intVal){Destroy(gameObject);return;}
             }
             transform.position+=Direction*step;distance+=step;if(distance>=Range)Destroy(gameObject);

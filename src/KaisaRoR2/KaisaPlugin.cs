@@ -264,7 +264,7 @@ namespace KaisaRoR2
         public float CurrentStrength { get; private set; }
 
         public static float Strength(int stacks) =>
-            1.5f * (1f - Mathf.Exp(-(Math.Max(0, stacks) / 100) * .6f));
+            1.5f * (1f - Mathf.Exp(-(Math.Max(0, stacks) / 100f) * .6f));
 
         void Awake()
         {

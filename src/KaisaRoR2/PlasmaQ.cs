@@ -166,7 +166,7 @@ namespace KaisaRoR2
                 }
                 else if (c.collider.gameObject.layer == LayerIndex.world.intVal)
                 {
-                    if (Main) Explode(c.point + c.normal * 0.08f, null);
+                    if (Main) Explode((c.distance > 0f ? c.point : origin) + c.normal * 0.08f, null);
                     else Finish();
                     return;
                 }

@@ -72,7 +72,7 @@ namespace KaisaRoR2 {
         public static void Plasma(Vector3 p, GameObject emitter, CharacterBody owner) {
             if (KaisaBulletAudio.IsBullet(owner)) KaisaBulletAudio.WHit(emitter); else Plasma(p, emitter);
         }
-        public static void Detonate(Vector3 p, GameObject emitter) { Play("Play_voidman_R_pop", voidBank, "Play_voidman_m2_explode", emitter); }
+        public static void Detonate(Vector3 p, GameObject emitter) { Play("Play_voidman_R_pop", voidBank, "Play_item_void_explodeOnDeath", emitter); }
         public static void Detonate(Vector3 p, GameObject emitter, CharacterBody owner) {
             if (KaisaBulletAudio.IsBullet(owner)) KaisaBulletAudio.Detonate(emitter); else Detonate(p, emitter);
         }

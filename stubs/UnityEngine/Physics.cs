@@ -84,7 +84,7 @@ namespace UnityEngine
                 var at = origin + direction * t;
                 var point = c.ClosestPoint(at);
                 var normal = (at - point).normalized;
-                yield return new RaycastHit { collider = c, distance = t, point = t == 0f ? c.ClosestPoint(origin) : point, normal = normal.sqrMagnitude > 0 ? normal : -direction };
+                yield return new RaycastHit { collider = c, distance = t, point = t == 0f ? Vector3.zero : point, normal = t > 0f && normal.sqrMagnitude > 0 ? normal : -direction };
             }
         }
 

@@ -79,6 +79,7 @@ namespace KaisaRoR2.Tests
             World.Press(kaisa, 0); World.Wait(.1f);
             Assert.InRange(kaisa.healthComponent.health, 55f, 55.5f);
             Assert.NotNull(World.Find("KaisaHungerAbsorption"));
+            Assert.Equal(.036f, kaisa.GetComponent<KaisaHungerGlow>().CurrentStrength, 3);
             kaisa.healthComponent.health = 2;
             World.Wait(3);
             Assert.Equal(1f, kaisa.healthComponent.health);
