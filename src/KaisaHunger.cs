@@ -105,7 +105,7 @@ namespace KaisaRoR2
             body.healthComponent.Heal(body.healthComponent.fullHealth * KaisaHungerRules.HealFraction, default(ProcChainMask), true);
             var position = report.victimBody.corePosition;
             KaisaAbsorption.Spawn(position, body);
-            KaisaNetwork.Send(new KaisaVisualMessage { kind = 10, body = KaisaNetwork.Id(body.gameObject), position = position });
+            KaisaNetwork.Send(new KaisaVisualMessage { kind = KaisaVisualMessage.Absorption, body = KaisaNetwork.Id(body.gameObject), position = position });
         }
 
         public static void ApplyStats(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs stats)

@@ -80,11 +80,11 @@ namespace KaisaRoR2
         }
         public static void Impact(Vector3 position, float radius, bool plasma, CharacterBody owner = null)
         {
-            Send(new KaisaVisualMessage{kind=4,body=owner?Id(owner.gameObject):NetworkInstanceId.Invalid,position=position,value=radius,detail=(byte)(plasma?1:2)});
+            Send(new KaisaVisualMessage{kind=KaisaVisualMessage.Impact,body=owner?Id(owner.gameObject):NetworkInstanceId.Invalid,position=position,value=radius,detail=(byte)(plasma?1:2)});
         }
         public static void Plasma(CharacterBody owner, HealthComponent target, int count, bool burst)
         {
-            Send(new KaisaVisualMessage{kind=5,body=Id(owner.gameObject),target=Id(target.gameObject),number=(uint)count,value=6f,detail=(byte)(burst?1:0)});
+            Send(new KaisaVisualMessage{kind=KaisaVisualMessage.Plasma,body=Id(owner.gameObject),target=Id(target.gameObject),number=(uint)count,value=6f,detail=(byte)(burst?1:0)});
         }
     }
 

@@ -16,7 +16,7 @@ namespace KaisaRoR2
 
         public static void Receive(KaisaVisualMessage message)
         {
-            if (message.kind == 3)
+            if (message.kind == KaisaVisualMessage.Despawn)
             {
                 KaisaRemoteProjectile gone;
                 if (live.TryGetValue(message.number, out gone) && gone) Destroy(gone.gameObject);
@@ -25,7 +25,7 @@ namespace KaisaRoR2
             }
 
             KaisaRemoteProjectile pr;
-            if (message.kind == 1)
+            if (message.kind == KaisaVisualMessage.Spawn)
             {
                 if (live.ContainsKey(message.number)) return;
 

@@ -33,11 +33,11 @@ namespace KaisaRoR2
             {
                 s.Count-=5;
                 float missing=Mathf.Min(Mathf.Max(0,health.fullHealth-health.health)*KaisaPlugin.MissingHealth.Value,owner.damage*10);
-                DamageInfo d=new DamageInfo{attacker=owner.gameObject,damage=(owner.damage*KaisaPlugin.PlasmaDamage.Value+missing)*1.1f/1.3f*1.2f,position=point,procCoefficient=0f,damageColorIndex=(DamageColorIndex)250};
+                DamageInfo d=new DamageInfo{attacker=owner.gameObject,damage=(owner.damage*KaisaPlugin.PlasmaDamage.Value+missing)*1.1f/1.3f*1.2f,position=point,procCoefficient=0f,damageColorIndex=KaisaDamageColors.Index};
                 float size=health.body?Mathf.Clamp(health.body.radius,.8f,3.5f):1f;
                 if(visual)visual.Burst(owner);
                 KaisaDetonation.Spawn(point,size,owner);
-                KaisaNetwork.Send(new KaisaVisualMessage{kind=9,body=KaisaNetwork.Id(owner.gameObject),position=point,value=size},false);
+                KaisaNetwork.Send(new KaisaVisualMessage{kind=KaisaVisualMessage.Detonation,body=KaisaNetwork.Id(owner.gameObject),position=point,value=size},false);
                 health.TakeDamage(d);
             }
             if(visual)visual.Set(owner,s.Count,s.Until);
