@@ -43,9 +43,9 @@ namespace KaisaRoR2
         {
             Prepare();
             if (!ready || !emitter) return 0;
-            var gameObject = emitter.GetComponent<AkGameObj>();
-            if (!gameObject) gameObject = emitter.AddComponent<AkGameObj>();
-            if (!((Behaviour)gameObject).enabled) ((Behaviour)gameObject).enabled = true;
+            var akObject = emitter.GetComponent<AkGameObj>();
+            if (!akObject) akObject = emitter.AddComponent<AkGameObj>();
+            if (!akObject.enabled) akObject.enabled = true;
             var id = AkSoundEngine.PostEvent(eventName, emitter);
             if (logged.Add(eventName)) KaisaPlugin.Instance.LoggerForBody($"KAISA_BULLET_AUDIO event={eventName} playingId={id}");
             if (id == 0) KaisaPlugin.Instance.LoggerForBody("KAISA_BULLET_AUDIO_FAILED event=" + eventName);

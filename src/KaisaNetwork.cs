@@ -53,8 +53,8 @@ namespace KaisaRoR2
 
         public static bool OwnsBody(NetworkConnection connection, CharacterBody body)
         {
-            return connection != null && (bool)body && NetworkUser.readOnlyInstancesList.Any(u =>
-                (bool)u && u.connectionToClient == connection && u.GetCurrentBody() == body);
+            return connection != null && body && NetworkUser.readOnlyInstancesList.Any(u =>
+                u && u.connectionToClient == connection && u.GetCurrentBody() == body);
         }
         static void ReceiveEvolution(NetworkMessage message)
         {

@@ -30,7 +30,7 @@ namespace KaisaRoR2{
   static Material material;
   public static Material Material{get{if(!material){material=new Material(KaisaPlugin.Bundle.LoadAsset<Material>("CombatFX"));material.color=Color.white;}return material;}}
   public static Camera CameraFor(CharacterBody body){foreach(CameraRigController rig in CameraRigController.readOnlyInstancesList)if(rig&&rig.targetBody==body&&rig.sceneCam)return rig.sceneCam;return null;}
-  public static LineRenderer Line(Transform parent,string name,int points,float width){Material m=Material;GameObject child=new GameObject(name);child.transform.SetParent(parent,false);LineRenderer line=child.AddComponent<LineRenderer>();line.sharedMaterial=m;line.useWorldSpace=false;line.positionCount=points;line.startWidth=line.endWidth=width;line.numCapVertices=3;line.numCornerVertices=2;line.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;line.receiveShadows=false;return line;}
+  public static LineRenderer Line(Transform parent,string name,int points,float width){GameObject child=new GameObject(name);child.transform.SetParent(parent,false);LineRenderer line=child.AddComponent<LineRenderer>();line.sharedMaterial=Material;line.useWorldSpace=false;line.positionCount=points;line.startWidth=line.endWidth=width;line.numCapVertices=3;line.numCornerVertices=2;line.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;line.receiveShadows=false;return line;}
   public static void Arc(LineRenderer line,float start,float sweep,float radius){for(int i=0;i<line.positionCount;i++){float angle=(start+sweep*i/(line.positionCount-1))*Mathf.Deg2Rad;line.SetPosition(i,new Vector3(Mathf.Cos(angle)*radius,Mathf.Sin(angle)*radius,0));}}
  }
  public class PlasmaRingVisual:MonoBehaviour{

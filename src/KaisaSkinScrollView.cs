@@ -155,11 +155,10 @@ namespace KaisaRoR2
                 Scroll.horizontal = true; Scroll.vertical = false; Scroll.movementType = ScrollRect.MovementType.Clamped;
                 foreach (var entry in Buttons)
                 {
-                    var selectedEntry = entry;
                     var selection = entry.GetComponent<KaisaSkinScrollSelection>();
                     if (!selection) selection = entry.gameObject.AddComponent<KaisaSkinScrollSelection>();
                     selection.View = this;
-                    entry.GetComponent<Button>().onClick.AddListener(() => { revealFrames = 3; Reveal(selectedEntry); });
+                    entry.GetComponent<Button>().onClick.AddListener(() => { revealFrames = 3; Reveal(entry); });
                 }
                 if (highlight) foreach (var canvas in highlight.GetComponentsInChildren<Canvas>(true)) canvas.overrideSorting = false;
                 LayoutRebuilder.MarkLayoutForRebuild(panelRect);
@@ -232,8 +231,7 @@ namespace KaisaRoR2
                 entry.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 64f);
                 var selection = entry.gameObject.AddComponent<KaisaSkinScrollSelection>();
                 selection.View = this;
-                var selectedEntry = entry;
-                entry.GetComponent<Button>().onClick.AddListener(() => { revealFrames = 3; Reveal(selectedEntry); });
+                entry.GetComponent<Button>().onClick.AddListener(() => { revealFrames = 3; Reveal(entry); });
             }
 
             if (highlight) foreach (var canvas in highlight.GetComponentsInChildren<Canvas>(true)) canvas.overrideSorting = false;
