@@ -53,7 +53,7 @@ namespace KaisaRoR2
         {
             if (!body) body = GetComponentInParent<CharacterBody>();
             if (!anim || !body) return;
-            KaisaPlugin.Instance.LoggerForBody($"KAISA_ANIMATION_CHECK clips={anim.GetClipCount()} mode=FullBodyLateSample");
+            KaisaPlugin.Instance.Log($"KAISA_ANIMATION_CHECK clips={anim.GetClipCount()} mode=FullBodyLateSample");
             Play("Spawn", 0.75f);
         }
 
@@ -147,11 +147,11 @@ namespace KaisaRoR2
             }
             if (armSegments != null)
             {
-                float tenth = 1440f * Mathf.Max(0.1f, body.attackSpeed) * Time.deltaTime;
+                float maxDegrees = 1440f * Mathf.Max(0.1f, body.attackSpeed) * Time.deltaTime;
                 for (int i = 0; i < armSegments.Length; i++)
                 {
                     Quaternion target = armSegments[i].localRotation;
-                    if (armRotationReady) target = Quaternion.RotateTowards(armRotations[i], target, tenth);
+                    if (armRotationReady) target = Quaternion.RotateTowards(armRotations[i], target, maxDegrees);
                     armSegments[i].localRotation = target; armRotations[i] = target;
                 }
                 armRotationReady = true;
@@ -175,13 +175,13 @@ namespace KaisaRoR2
             {
                 Vector3 forward = body.characterDirection ? body.characterDirection.forward : body.transform.forward;
                 float angle = Vector3.SignedAngle(forward, Vector3.ProjectOnPlane(direction, Vector3.up), Vector3.up);
-                int third = Mathf.RoundToInt(angle / 90f) * 90;
-                clip = Available("Attack" + (1 + (attackIndex - 1) % 3) + "_" + third,
+                int snappedAngle = Mathf.RoundToInt(angle / 90f) * 90;
+                clip = Available("Attack" + (1 + (attackIndex - 1) % 3) + "_" + snappedAngle,
                     "Attack" + (1 + (attackIndex - 1) % 3) + "_0");
             }
             Action(clip, 0.6f / Mathf.Max(0.1f, body.attackSpeed), true);
             if (loggedAttacks++ < 3)
-                KaisaPlugin.Instance.LoggerForBody($"KAISA_ATTACK clip={clip} fullBody={sampledClip == clip}");
+                KaisaPlugin.Instance.Log($"KAISA_ATTACK clip={clip} fullBody={sampledClip == clip}");
         }
 
         public void Play(string name, float duration)

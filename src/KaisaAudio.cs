@@ -122,6 +122,6 @@ namespace KaisaRoR2 {
             }
             driver = null;
         }
-        private static void Log(string message) { if (KaisaPlugin.Instance) KaisaPlugin.Instance.LoggerForBody(message); }
+        private static void Log(string message) { if (KaisaPlugin.Instance) KaisaPlugin.Instance.Log(message); }
     }
 }

@@ -31,9 +31,9 @@ namespace KaisaRoR2
                 Marshal.Copy(data, 0, native, data.Length);
                 var result = AkSoundEngine.LoadBankMemoryCopy(native, (uint)data.Length, out bankId);
                 ready = result is AKRESULT.AK_Success or AKRESULT.AK_BankAlreadyLoaded;
-                KaisaPlugin.Instance.LoggerForBody($"KAISA_BULLET_BANK result={result} ready={ready} bytes={data.Length}");
+                KaisaPlugin.Instance.Log($"KAISA_BULLET_BANK result={result} ready={ready} bytes={data.Length}");
             }
-            catch (Exception x) { KaisaPlugin.Instance.LoggerForBody("KAISA_BULLET_BANK_FAILED " + x.Message); }
+            catch (Exception x) { KaisaPlugin.Instance.Log("KAISA_BULLET_BANK_FAILED " + x.Message); }
             finally { if (native != IntPtr.Zero) Marshal.FreeHGlobal(native); }
         }
 
@@ -47,8 +47,8 @@ namespace KaisaRoR2
             if (!akObject) akObject = emitter.AddComponent<AkGameObj>();
             if (!akObject.enabled) akObject.enabled = true;
             var id = AkSoundEngine.PostEvent(eventName, emitter);
-            if (logged.Add(eventName)) KaisaPlugin.Instance.LoggerForBody($"KAISA_BULLET_AUDIO event={eventName} playingId={id}");
-            if (id == 0) KaisaPlugin.Instance.LoggerForBody("KAISA_BULLET_AUDIO_FAILED event=" + eventName);
+            if (logged.Add(eventName)) KaisaPlugin.Instance.Log($"KAISA_BULLET_AUDIO event={eventName} playingId={id}");
+            if (id == 0) KaisaPlugin.Instance.Log("KAISA_BULLET_AUDIO_FAILED event=" + eventName);
             return id;
         }
 
@@ -278,13 +278,13 @@ namespace KaisaRoR2
             var key = source.sharedMesh.GetInstanceID() + ":" + texture.GetInstanceID();
             if (masks.TryGetValue(key, out var value)) return value;
             const int size = 128;
-            var bounds = RenderTexture.GetTemporary(size, size, 0, RenderTextureFormat.ARGB32);
+            var rendered = RenderTexture.GetTemporary(size, size, 0, RenderTextureFormat.ARGB32);
             var previous = RenderTexture.active;
             var readable = new Texture2D(size, size, TextureFormat.RGB24, false);
             try
             {
-                Graphics.Blit(texture, bounds);
-                RenderTexture.active = bounds;
+                Graphics.Blit(texture, rendered);
+                RenderTexture.active = rendered;
                 readable.ReadPixels(new Rect(0, 0, size, size), 0, 0);
                 readable.Apply();
                 value = Instantiate(source.sharedMesh);
@@ -308,7 +308,7 @@ namespace KaisaRoR2
             finally
             {
                 RenderTexture.active = previous;
-                RenderTexture.ReleaseTemporary(bounds);
+                RenderTexture.ReleaseTemporary(rendered);
                 Destroy(readable);
             }
             return value;

@@ -129,20 +129,20 @@ namespace KaisaRoR2
                 else { Vfx.Burst(position,value); if (detail==2) { var ownerObject=KaisaNetwork.Find(body); var owner=ownerObject?ownerObject.GetComponent<CharacterBody>():null; if (KaisaBulletAudio.IsBullet(owner)) { var origin=new GameObject("KaisaRemoteQHitAudio"); origin.transform.position=position; KaisaAudio.QHit(position,origin,owner); Object.Destroy(origin,2f); } } }
                 return;
             }
-            var ownerObj = KaisaNetwork.Find(body); var owner2 = ownerObj ? ownerObj.GetComponent<CharacterBody>() : null; if (!owner2) return;
-            if (kind==Absorption) { KaisaAbsorption.Spawn(position,owner2); return; }
+            var ownerObj = KaisaNetwork.Find(body); var ownerBody = ownerObj ? ownerObj.GetComponent<CharacterBody>() : null; if (!ownerBody) return;
+            if (kind==Absorption) { KaisaAbsorption.Spawn(position,ownerBody); return; }
             if (kind == Plasma)
             {
                 // Keep the local stack and burst state in lockstep with the server.
                 var targetObj = KaisaNetwork.Find(target); var hurtable = targetObj ? targetObj.GetComponent<HealthComponent>() : null;
                 if (!hurtable) return;
                 var tracker = hurtable.GetComponent<PlasmaTracker>(); if (!tracker) tracker = hurtable.gameObject.AddComponent<PlasmaTracker>();
-                tracker.ApplyRemote(owner2, (int)number, value, detail!=0); return;
+                tracker.ApplyRemote(ownerBody, (int)number, value, detail!=0); return;
             }
-            var controller = owner2.GetComponent<KaisaController>(); if (!controller) return;
+            var controller = ownerBody.GetComponent<KaisaController>(); if (!controller) return;
             if (kind == Evolution) controller.PlayEvolution();
             else if (kind == EvolutionState) { controller.RemoteEvolutionProgress = (int)number; controller.EvolvingUntil = Time.time + Mathf.Max(0f,value); }
-            else if (kind == Refund && owner2.hasAuthority) { if (detail==1) owner2.skillLocator.secondary.AddOneStock(); else if (detail==2) owner2.skillLocator.utility.AddOneStock(); }
+            else if (kind == Refund && ownerBody.hasAuthority) { if (detail==1) ownerBody.skillLocator.secondary.AddOneStock(); else if (detail==2) ownerBody.skillLocator.utility.AddOneStock(); }
         }
     }
 

@@ -51,7 +51,7 @@ namespace KaisaRoR2
             icons[name] = result;
             return result;
         }
-        public void LoggerForBody(string message)
+        public void Log(string message)
         {
             Logger.LogInfo(message);
         }

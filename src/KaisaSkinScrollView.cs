@@ -139,9 +139,9 @@ namespace KaisaRoR2
             r.offsetMax = max;
         }
 
-        public void Initialize(RectTransform buttons, RectTransform choice, RectTransform[] entries)
+        public void Initialize(RectTransform buttonContainer, RectTransform choice, RectTransform[] buttons)
         {
-            content = buttons; highlight = choice; Buttons = entries;
+            content = buttonContainer; highlight = choice; Buttons = buttons;
             var panelRect = (RectTransform)transform;
             label = panelRect.GetComponentsInChildren<LanguageTextMeshController>(true).FirstOrDefault(c => c.token == "LOADOUT_SKIN") is { } skinLabel ? skinLabel.transform as RectTransform : null;
 

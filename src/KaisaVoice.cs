@@ -36,11 +36,11 @@ namespace KaisaRoR2
                 System.Runtime.InteropServices.Marshal.Copy(data, 0, nativeBank, data.Length);
                 AKRESULT result = AkSoundEngine.LoadBankMemoryCopy(nativeBank, (uint)data.Length, out bankId);
                 ready = result == AKRESULT.AK_Success || result == AKRESULT.AK_BankAlreadyLoaded;
-                KaisaPlugin.Instance.LoggerForBody("KAISA_VOICE_BANK result=" + result + " ready=" + ready + " events=14");
+                KaisaPlugin.Instance.Log("KAISA_VOICE_BANK result=" + result + " ready=" + ready + " events=14");
             }
             catch (Exception exception)
             {
-                KaisaPlugin.Instance.LoggerForBody("KAISA_VOICE_BANK_FAILED " + exception.Message);
+                KaisaPlugin.Instance.Log("KAISA_VOICE_BANK_FAILED " + exception.Message);
             }
             finally
             {
@@ -56,7 +56,7 @@ namespace KaisaRoR2
             if (!wwiseObject) wwiseObject = emitter.AddComponent<AkGameObj>();
             if (!wwiseObject.enabled) wwiseObject.enabled = true;
             uint id = AkSoundEngine.PostEvent(eventName, emitter);
-            if (logged++ < 12 || id == 0) KaisaPlugin.Instance.LoggerForBody("KAISA_VOICE_PLAY event=" + eventName + " playingId=" + id);
+            if (logged++ < 12 || id == 0) KaisaPlugin.Instance.Log("KAISA_VOICE_PLAY event=" + eventName + " playingId=" + id);
             return id;
         }
 

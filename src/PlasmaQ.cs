@@ -118,7 +118,7 @@ namespace KaisaRoR2
             PlasmaSplitVisual.Build(go.transform, main, owner.Body);
             KaisaProjectileSync.Attach(go, (byte)(main ? 1 : 2), owner.Body);
             if (main && loggedCasts++ < 3)
-                KaisaPlugin.Instance.LoggerForBody("KAISA_PLASMA_Q_CAST origin=" + origin + " direction=" + direction + " team=" + owner.Body.teamComponent.teamIndex);
+                KaisaPlugin.Instance.Log("KAISA_PLASMA_Q_CAST origin=" + origin + " direction=" + direction + " team=" + owner.Body.teamComponent.teamIndex);
             return p;
         }
 
@@ -230,7 +230,7 @@ namespace KaisaRoR2
 
             List<HurtBox> rear = Search(point, PlasmaSplitGeometry.ShardRange)
                 .Where(h => !hit.Contains(h.healthComponent) && PlasmaSplitGeometry.IsBehind(point, Direction, h.transform.position)).ToList();
-            if (loggedHits++ < 3) KaisaPlugin.Instance.LoggerForBody("KAISA_PLASMA_Q_IMPACT point=" + point + " victims=" + victims.Count + " rearTargets=" + rear.Count);
+            if (loggedHits++ < 3) KaisaPlugin.Instance.Log("KAISA_PLASMA_Q_IMPACT point=" + point + " victims=" + victims.Count + " rearTargets=" + rear.Count);
             int count = Owner.IsEvolved ? 6 : 4;
             for (int i = 0; i < count; i++)
             {

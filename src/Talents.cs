@@ -129,7 +129,7 @@ namespace KaisaRoR2
                 attempted=true;
                 string path=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(KaisaPlugin.Instance.Info.Location),"kaisaskinfx");
                 if(System.IO.File.Exists(path))bundle=AssetBundle.LoadFromFile(path);
-                if(bundle)KaisaPlugin.Instance.LoggerForBody("KAISA_NATIVE_SKIN_FX_READY assets="+bundle.GetAllAssetNames().Length);
+                if(bundle)KaisaPlugin.Instance.Log("KAISA_NATIVE_SKIN_FX_READY assets="+bundle.GetAllAssetNames().Length);
             }
             string asset="LeagueSkin"+skinId+role;
             GameObject loaded;
@@ -161,7 +161,7 @@ namespace KaisaRoR2
                 KaisaNativeTrailHandle handle=root.gameObject.AddComponent<KaisaNativeTrailHandle>();
                 handle.Trail=trail;
                 foreach(ParticleSystem particles in source.GetComponentsInChildren<ParticleSystem>())particles.Play();
-                foreach(TrailRenderer trail2 in source.GetComponentsInChildren<TrailRenderer>()){trail2.Clear();trail2.emitting=true;}
+                foreach(TrailRenderer trailRenderer in source.GetComponentsInChildren<TrailRenderer>()){trailRenderer.Clear();trailRenderer.emitting=true;}
             }
             return true;
         }
@@ -303,7 +303,7 @@ namespace KaisaRoR2
             var visibility=root.AddComponent<KaisaActiveModel>();
             visibility.Model=model;
             visibility.Visuals=visuals;
-            KaisaPlugin.Instance.LoggerForBody("KAISA_SKINS_CHECK "+(display?"display":"body")+" fullModels="+visuals.Length+" renderers="+renderers.Length);
+            KaisaPlugin.Instance.Log("KAISA_SKINS_CHECK "+(display?"display":"body")+" fullModels="+visuals.Length+" renderers="+renderers.Length);
         }
     }
     public class KaisaActiveModel:MonoBehaviour
@@ -325,7 +325,7 @@ namespace KaisaRoR2
                 {
                     current=visual;
                     SetMainRenderer(Model,visual);
-                    KaisaPlugin.Instance.LoggerForBody("KAISA_ACTIVE_MODEL "+visual.name);
+                    KaisaPlugin.Instance.Log("KAISA_ACTIVE_MODEL "+visual.name);
                     return;
                 }
             }
